@@ -93,6 +93,25 @@ namespace VirtualV1
             get { return targetRectangle; }
             set { targetRectangle = value; }
         }
+
+        /// <summary>
+        /// The skin writes a rectangle as "x, y, width, height".
+        /// </summary>
+        public void SetSource(string rectangle)
+        {
+            sourceRectangle = (Rectangle)new RectangleConverter().ConvertFromInvariantString(rectangle);
+        }
+
+        public void SetTarget(string rectangle)
+        {
+            targetRectangle = (Rectangle)new RectangleConverter().ConvertFromInvariantString(rectangle);
+        }
+
+        public void ScaleTarget(float widthMultiplier, float heightMultiplier)
+        {
+            targetRectangle = new Rectangle((int)(targetRectangle.X * widthMultiplier), (int)(targetRectangle.Y * heightMultiplier),
+                (int)(targetRectangle.Width * widthMultiplier), (int)(targetRectangle.Height * heightMultiplier));
+        }
         #endregion
     }
 }

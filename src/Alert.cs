@@ -1,0 +1,41 @@
+using System;
+
+namespace VirtualV1
+{
+    /// <summary>
+    /// SoundManager's alert slots; Count is the number of slots.
+    /// </summary>
+    public enum Alert
+    {
+        Laser,
+        Ka,
+        K,
+        X,
+        Count
+    }
+
+    /// <summary>
+    /// The bands that Options.ShowOnAlert can name.
+    /// </summary>
+    [Flags]
+    public enum AlertFlag
+    {
+        None = 0,
+        X = 1,
+        K = 2,
+        Ka = 4,
+        Laser = 8
+    }
+
+    /// <summary>
+    /// The lit bands of a status word, with the same bit for each band as AlertFlag.
+    /// </summary>
+    [Flags]
+    public enum XBagMask
+    {
+        X = AlertFlag.X,
+        K = AlertFlag.K,
+        Ka = AlertFlag.Ka,
+        Laser = AlertFlag.Laser
+    }
+}

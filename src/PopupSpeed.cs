@@ -1,0 +1,12 @@
+namespace VirtualV1
+{
+    public enum PopupSpeed
+    {
+        Slowest,
+        Slow,
+        Normal,
+        Fast,
+        Fastest,
+        Instant
+    }
+}
