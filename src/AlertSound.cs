@@ -93,7 +93,7 @@ namespace VirtualV1
             {
                 // Compares the current time against the previous change; both sides must use the
                 // same clock and units as the values callers pass to SetActive.
-                return ((int)(DateTime.Now.Ticks / 1000000L) - timeStates[1]) < FlashTime;
+                return ((int)(DateTime.Now.Ticks / 1000000L % int.MaxValue) - timeStates[1]) < FlashTime;
             }
         }
 

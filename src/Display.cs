@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Collections;
 using System.Xml;
+using AnchorStyle = System.Windows.Forms.AnchorStyles;
 
 namespace VirtualV1
 {
@@ -1239,9 +1240,9 @@ namespace VirtualV1
 		/// </summary>
 		private void shutDown(bool restart)
 		{
-			SoundManager.Instance.Shutdown();
-
 			displayRunning = false;
+
+			SoundManager.Instance.Shutdown();
 
 			Display.restart = restart;
 			DisplayClosing(null, null);
@@ -1629,8 +1630,8 @@ namespace VirtualV1
             }
         }
         /// <summary>
-        /// time is in 0.1 s units: 100 ns ticks divided by 1,000,000. Volume is the strength level
-        /// over 8, so Strength4 gives 0.5.
+        /// time is in 0.1 s units: 100 ns ticks divided by 1,000,000, kept positive in an int.
+        /// Volume is the strength level over 8, so Strength4 gives 0.5.
         /// </summary>
         private void updateSound()
         {
@@ -1639,7 +1640,7 @@ namespace VirtualV1
                 SoundManager manager = SoundManager.Instance;
                 while (displayRunning)
                 {
-                    int time = (int)(DateTime.Now.Ticks / 1000000);
+                    int time = (int)(DateTime.Now.Ticks / 1000000 % int.MaxValue);
                     manager.SetAlertActive(Alert.Laser, time, LaserLit);
                     manager.SetAlertActive(Alert.Ka, time, KaLit);
                     manager.SetAlertActive(Alert.K, time, KLit);
@@ -1681,10 +1682,13 @@ namespace VirtualV1
                 Thread updateSound = new Thread(this.updateSound);
                 updateSound.Start();
 
-                Popup(true);
+                Invoke(new Action<bool>(Popup), true);
                 while (displayRunning)
                 {
-                    OnTimer(null);
+                    Invoke(new TimerCallback(OnTimer), new object[] { null });
+                    // Exit may have closed the window while OnTimer waited for it.
+                    if (!displayRunning)
+                        break;
                     if (isConnected)
                     {
                         notifyIcon.Icon = Icon;
@@ -1722,8 +1726,11 @@ namespace VirtualV1
 
                             bool validBlock = ValidBlock();
 
+                            if (validBlock || Options.Instance.LogFiltered)
+                                WriteAlertLog(block, !validBlock);
+
                             if (validBlock)
-                                Popup();
+                                Invoke(new MethodInvoker(Popup));
                             else
                                 currentBlock = lastBlock;
                         }

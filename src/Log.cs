@@ -21,6 +21,17 @@ namespace VirtualV1
             this.append = append;
         }
 
+        public string FileName
+        {
+            get { return fileName; }
+        }
+
+        public long MaxSize
+        {
+            get { return maxSize; }
+            set { maxSize = value; }
+        }
+
         public void Initialize()
         {
             try

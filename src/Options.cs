@@ -330,8 +330,10 @@ namespace VirtualV1
                             //get our current value and type
                             Object currVal = propInfo.GetValue(this, null);
 
-                            //lookup the value in the registry                            
-                            String regVal = key.GetValue(propInfo.Name, currVal.ToString()) as String;
+                            //lookup the value in the registry, each time through a handle of its own:
+                            //setting Theme plays the start-up sound, which reads Options.Instance and so
+                            //runs a nested Load whose Close ends this key's handle under Mono
+                            String regVal = Registry.GetValue(key.Name, propInfo.Name, currVal.ToString()) as String;
 
                             //check if it the same type as our current value
                             if (currVal.GetType() == regVal.GetType())
