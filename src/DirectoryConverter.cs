@@ -35,7 +35,7 @@ namespace VirtualV1
                 // dropped as well.
                 foreach (String dir in dirNames)
                 {
-                    String fileName = Application.StartupPath + "/" + dir + "/theme.xml";
+                    String fileName = Application.StartupPath + "/Themes/" + dir + "/theme.xml";
                     if (File.Exists(fileName))
                         dirNameHolder.Add(dir);
                 }

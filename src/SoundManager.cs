@@ -123,20 +123,16 @@ namespace VirtualV1
                 if (value != theme)
                 {
                     // A theme that fails to load leaves the current theme name as it was.
-                    // Selecting "None" still needs a loadable theme folder, after which the sounds
-                    // are cleared.
-                    if (LoadTheme(value))
+                    // Selecting "None" clears the sounds.
+                    if (value.ToLower() == "none")
                     {
-                        if (value.ToLower() == "none")
-                        {
-                            UnloadTheme();
-                            theme = "None";
-                        }
-                        else
-                        {
-                            theme = value;
-                            EventSounds[(int)Event.StartUp].Play();
-                        }
+                        UnloadTheme();
+                        theme = "None";
+                    }
+                    else if (LoadTheme(value))
+                    {
+                        theme = value;
+                        EventSounds[(int)Event.StartUp].Play();
                     }
                 }
             }
