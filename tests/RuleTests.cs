@@ -1,0 +1,106 @@
+using System.IO;
+using System.Xml;
+using Xunit;
+
+namespace VirtualV1.Tests
+{
+    /// <summary>
+    /// The rules that the jobs rest on, in the program's own classes.
+    /// </summary>
+    public class RuleTests
+    {
+        [Fact]
+        public void StatusWordsConvertBothWaysMostSignificantBitFirst()
+        {
+            Assert.Equal(5u, Display.intFromBitString("101"));
+            Assert.Equal(0x9E079700u, Display.intFromBitString(ProgramRun.KaWord));
+            Assert.Equal(ProgramRun.KaWord, Display.bitStringFromInt(0x9E079700u));
+            Assert.Equal("00000000000000000000000000000001", Display.bitStringFromInt(1));
+        }
+
+        [Fact]
+        public void ShowOnAlertKeepsTheTextAndTheMaskTogether()
+        {
+            Options options = new Options();
+            options.ShowOnAlert = "ka, Laser";
+            Assert.Equal("Ka, Laser", options.ShowOnAlert);
+            Assert.Equal((int)(XBagMask.Ka | XBagMask.Laser), options.ShowOnAlertMask);
+
+            options.ShowOnAlert = "X, all";
+            Assert.Equal("All", options.ShowOnAlert);
+            Assert.Equal(-1, options.ShowOnAlertMask);
+
+            options.ShowOnAlert = "";
+            Assert.Equal("None", options.ShowOnAlert);
+            options.ShowOnAlert = "None";
+            Assert.Equal("None", options.ShowOnAlert);
+            Assert.Equal(0, options.ShowOnAlertMask);
+
+            options.ShowOnAlert = "X";
+            options.ShowOnAlert = "K, Radio";
+            Assert.Equal("X", options.ShowOnAlert);
+            Assert.Equal((int)XBagMask.X, options.ShowOnAlertMask);
+        }
+
+        [Fact]
+        public void PortsReadBackWhatTheDriversGotAndKeepTheOldPortOnAMistake()
+        {
+            Options options = new Options();
+            options.Port = "COM259";
+            Assert.Equal("COM3", options.Port);
+            options.Port = "COMx";
+            Assert.Equal("COM3", options.Port);
+            options.Port = "V1VD";
+            Assert.Equal("VirtualV1", options.Port);
+
+            options.GPSComPort = "com4";
+            Assert.Equal("COM4", options.GPSComPort);
+            options.GPSComPort = "0";
+            Assert.Equal("disabled", options.GPSComPort);
+        }
+
+        [Fact]
+        public void AlertVolumeRisesWithStrengthAndFallsWhenMuted()
+        {
+            XmlDocument theme = new XmlDocument();
+            theme.LoadXml("<Alert Name='Ka'><Volume Initial='0.2' Final='1.0' Mute='0.5'/></Alert>");
+            AlertSound alert = new AlertSound();
+            alert.Load(theme.DocumentElement, Path.Combine(ProgramRun.ExeFolder, "Themes/default/ka.wav"));
+
+            AlertSound.Mute = false;
+            AlertSound.Strength = 0.25f;
+            float weak = alert.NetVolume();
+            AlertSound.Strength = 0.75f;
+            float strong = alert.NetVolume();
+            AlertSound.Mute = true;
+            float muted = alert.NetVolume();
+            AlertSound.Mute = false;
+
+            Assert.Equal(0.4f, weak, 4);
+            Assert.Equal(0.8f, strong, 4);
+            Assert.Equal(0.4f, muted, 4);
+        }
+
+        [Fact]
+        public void AnAppendedLogIsTrimmedToItsSizeFromAWholeEntry()
+        {
+            string file = Path.GetTempFileName();
+            Log old = new Log(file, false);
+            for (int i = 0; i < 100; i++)
+                old.WriteLine(ProgramRun.KaWord);
+            old.Close();
+            Assert.True(new FileInfo(file).Length > 5000);
+
+            Log log = new Log(file, true);
+            log.MaxSize = 1000;
+            log.WriteLine(ProgramRun.XWord);
+            log.Close();
+
+            string text = File.ReadAllText(file);
+            Assert.InRange(text.Length, 900, 1300);
+            Assert.Matches(@"^\d\d/\d\d/\d\d \d\d:\d\d:\d\d\.\d\d:\n" + ProgramRun.KaWord, text);
+            Assert.Contains(ProgramRun.XWord, text);
+            File.Delete(file);
+        }
+    }
+}
