@@ -23,6 +23,9 @@ namespace VirtualV1
 			// Required for Windows Form Designer support
 			//
 			InitializeComponent();
+			// Mono scales the property grid's inner view twice, which pushes its scroll bar and
+			// editor buttons out of sight; the form keeps its designed size instead.
+			AutoScale = false;
 		}
 
 		/// <summary>

@@ -52,6 +52,20 @@ namespace VirtualV1
             openFileDialog.CheckPathExists = true;
             openFileDialog.Filter = "Text files (*.txt)|*.txt|All files (*.*)|*.*";
         }
+
+        /// <summary>
+        /// Shows the dialog that InitializeDialog sets up, as FileNameEditor does; Mono's
+        /// FileNameEditor leaves EditValue unimplemented.
+        /// </summary>
+        public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
+        {
+            OpenFileDialog openFileDialog = new OpenFileDialog();
+            InitializeDialog(openFileDialog);
+            openFileDialog.FileName = value as string;
+            if (openFileDialog.ShowDialog() == DialogResult.OK)
+                return openFileDialog.FileName;
+            return value;
+        }
     }
     
 }
