@@ -117,18 +117,28 @@ namespace VirtualV1.Tests
 
         /// <summary>
         /// Opens the menu with a double-click on the popup and clicks the item that many pixels below.
+        /// Submenus open over the menu, a row of the submenu level with its item; a third level opens
+        /// that many pixels to the right.
         /// </summary>
-        public void Choose(int item, int subItem = -1)
+        public void Choose(int item, int subItem = -1, int right = 0)
         {
-            int x = Popup.X + 60, y = Popup.Y + 6;
-            Tool("xdotool", "mousemove " + x + " " + y + " click --repeat 2 --delay 80 1");
+            int x = Popup.X + 100, y = Popup.Y + 6;
+            Tool("xdotool", "mousemove " + (x - 40) + " " + y + " click --repeat 2 --delay 80 1");
             Thread.Sleep(700);
-            Tool("xdotool", "mousemove " + (x + 40) + " " + (y + item) + (subItem < 0 ? " click 1" : ""));
+            Tool("xdotool", "mousemove " + x + " " + (y + item));
             if (subItem >= 0)
             {
                 Thread.Sleep(700);
-                Tool("xdotool", "mousemove " + (x + 40) + " " + (y + item - 10 + subItem) + " click 1");
+                y += item - 10 + subItem;
+                Tool("xdotool", "mousemove " + x + " " + y);
             }
+            if (right > 0)
+            {
+                Thread.Sleep(700);
+                Tool("xdotool", "mousemove " + (x + right) + " " + y);
+            }
+            Thread.Sleep(300);
+            Tool("xdotool", "click 1");
             Thread.Sleep(300);
         }
 
@@ -149,6 +159,8 @@ namespace VirtualV1.Tests
         {
             if (!Process.HasExited)
                 Process.Kill();
+            // A restarted program holds the output pipe open, which WaitForExit waits for.
+            Tool("pkill", "-f " + Path.Combine(ExeFolder, "VirtualV1.exe"));
             Process.WaitForExit();
             Directory.Delete(Folder, true);
         }

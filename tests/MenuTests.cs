@@ -1,0 +1,137 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Threading;
+using Microsoft.Win32;
+using Xunit;
+
+namespace VirtualV1.Tests
+{
+    public class MenuTests : IDisposable
+    {
+        static readonly string SkinsFolder = Path.Combine(ProgramRun.ExeFolder, "skins");
+        const string Navy = "V1 Navy";   // a second skin: V1 with a navy square on the left of the panel
+
+        public MenuTests()
+        {
+            Directory.CreateDirectory(Path.Combine(SkinsFolder, Navy));
+            foreach (string file in Directory.GetFiles(Path.Combine(SkinsFolder, "V1")))
+                File.Copy(file, Path.Combine(SkinsFolder, Navy, Path.GetFileName(file)), true);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Path.Combine(SkinsFolder, Navy), true);
+        }
+
+        static void PaintNavySquare()
+        {
+            string background = Path.Combine(SkinsFolder, Navy, "background.png");
+            using (Bitmap bitmap = new Bitmap(background))
+            using (Bitmap painted = new Bitmap(bitmap))
+            {
+                using (Graphics graphics = Graphics.FromImage(painted))
+                    graphics.FillRectangle(Brushes.Navy, 30, 60, 10, 10);
+                bitmap.Dispose();
+                painted.Save(background);
+            }
+        }
+
+        static bool IsNavy(Color colour) { return colour.ToArgb() == Color.Navy.ToArgb(); }
+
+        static string SavedOption(string name)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\VirtualV1\VirtualV1"))
+                return key.GetValue(name) as string;
+        }
+
+        [Fact]
+        public void ShowKeepsThePopupShownUntilChosenAgain()
+        {
+            using (ProgramRun run = new ProgramRun("VisibleTime", "300"))
+            {
+                run.Choose(ProgramRun.Show);
+                Thread.Sleep(2000);
+                Assert.True(run.Shown());
+                run.Choose(ProgramRun.Show);
+                Assert.True(ProgramRun.WaitFor(run.Hidden));
+            }
+        }
+
+        [Fact]
+        public void EachSkinItemSwitchesToItsSkinAndSavesItAndReloadReadsItAgain()
+        {
+            using (ProgramRun run = new ProgramRun("Skin", Navy, "VisibleTime", "60000"))
+            {
+                Assert.False(IsNavy(run.Pixel(35, 65)));
+                PaintNavySquare();
+                run.Choose(ProgramRun.Skin, ProgramRun.ReloadSkin);
+                Assert.True(ProgramRun.WaitFor(() => IsNavy(run.Pixel(35, 65))));
+
+                // The skin folders are listed in the order the file system gives.
+                run.Choose(ProgramRun.Skin, ProgramRun.FirstSkin);
+                Thread.Sleep(1000);
+                string first = SavedOption("Skin");
+                Assert.Equal(first == Navy, IsNavy(run.Pixel(35, 65)));
+                run.Choose(ProgramRun.Skin, ProgramRun.FirstSkin + 19);
+                Thread.Sleep(1000);
+                Assert.Equal(first == Navy ? "V1" : Navy, SavedOption("Skin"));
+                Assert.Equal(first != Navy, IsNavy(run.Pixel(35, 65)));
+            }
+        }
+
+        [Fact]
+        public void SkinViewModeWalksThroughTheLayersUntilItIsEnded()
+        {
+            using (ProgramRun run = new ProgramRun("VisibleTime", "60000"))
+            {
+                run.Choose(ProgramRun.Skin, ProgramRun.SkinViewMode, 140);
+                int lit = 0;
+                for (int i = 0; i < 6; i++, Thread.Sleep(250))
+                    if (ProgramRun.Lit(run.Pixel(165, 56)))
+                        lit++;
+                Assert.InRange(lit, 1, 2);
+
+                run.Choose(ProgramRun.Skin, ProgramRun.SkinViewMode, 140);
+                Thread.Sleep(600);
+                for (int i = 0; i < 6; i++, Thread.Sleep(250))
+                    Assert.False(ProgramRun.Lit(run.Pixel(165, 56)));
+            }
+        }
+
+        [Fact]
+        public void PlaybackLogPlaysAFileBackWordByWord()
+        {
+            using (ProgramRun run = new ProgramRun("VisibleTime", "60000"))
+            {
+                string log = Path.Combine(run.Folder, "played.txt");
+                File.WriteAllText(log, "12/14/26 10:00:00.00:\n" + ProgramRun.XWord + "\nnot a word\n\n" + ProgramRun.KaWord + "\n"
+                    + ProgramRun.KaWord + "\n" + ProgramRun.KaWord + "\n" + ProgramRun.KaWord + "\n" + ProgramRun.XWord + "\n");
+                run.Choose(ProgramRun.PlaybackLog);
+                Thread.Sleep(1500);
+                ProgramRun.Tool("xdotool", "type " + log);
+                ProgramRun.Tool("xdotool", "key Return");
+                Assert.True(ProgramRun.WaitFor(() => ProgramRun.Lit(run.Pixel(120, 72))));
+                Assert.False(ProgramRun.Lit(run.Pixel(165, 56)));
+                Assert.True(ProgramRun.WaitFor(() => ProgramRun.Lit(run.Pixel(165, 56))));
+
+                // Chosen again while it plays, it stops before the next words.
+                run.Choose(ProgramRun.PlaybackLog);
+                Thread.Sleep(4000);
+                Assert.True(ProgramRun.Lit(run.Pixel(165, 56)));
+            }
+        }
+
+        [Fact]
+        public void RestartStartsTheProgramAgainAfterItsWindowClosed()
+        {
+            using (ProgramRun run = new ProgramRun())
+            {
+                run.Choose(ProgramRun.Restart);
+                Assert.True(run.Process.WaitForExit(8000));
+                Assert.True(ProgramRun.WaitFor(() => run.ErrorLog.Split(new[] { "starting" }, StringSplitOptions.None).Length == 3));
+                Assert.True(ProgramRun.WaitFor(run.Shown));
+            }
+        }
+    }
+}
