@@ -45,6 +45,47 @@ namespace VirtualV1.Tests
                 return key.GetValue(name) as string;
         }
 
+        static void Type(int row, string text)
+        {
+            ProgramRun.Tool("xdotool", "mousemove 280 " + row + " click 1");
+            ProgramRun.Tool("xdotool", "key ctrl+a type " + text);
+            ProgramRun.Tool("xdotool", "key Return");
+        }
+
+        [Fact]
+        public void OptionsSavesWhatTheGridEditsAndResetReadsTheSavedValuesBack()
+        {
+            // Rows of the dialog, which opens at 44, 44.
+            const int Port = 70, ShowOnAlert = 150, VisibleTime = 166, GPSComPort = 198, Buttons = 404;
+            using (ProgramRun run = new ProgramRun("VisibleTime", "60000"))
+            {
+                run.Choose(ProgramRun.Options);
+                Thread.Sleep(1500);
+                Type(VisibleTime, "700");
+                Type(Port, "COMx");
+                Type(GPSComPort, "COM4");
+                ProgramRun.Tool("xdotool", "mousemove 280 " + ShowOnAlert + " click 1 key alt+Down");
+                Thread.Sleep(700);
+                foreach (int band in new[] { 182, 196, 224 })   // X, K and Laser of the check list
+                    ProgramRun.Tool("xdotool", "mousemove 230 " + band + " click 1");
+                ProgramRun.Tool("xdotool", "key Return");
+                ProgramRun.Tool("xdotool", "mousemove 326 " + Buttons + " click 1");
+                Thread.Sleep(500);
+
+                Assert.Equal("700", SavedOption("VisibleTime"));
+                Assert.Equal("Ka", SavedOption("ShowOnAlert"));
+                Assert.Equal("COM4", SavedOption("GPSComPort"));
+                Assert.Equal("VirtualV1", SavedOption("Port"));
+                Assert.Contains("Options.set_Port", run.ErrorLog);
+
+                Type(VisibleTime, "900");
+                ProgramRun.Tool("xdotool", "mousemove 92 " + Buttons + " click 1");
+                ProgramRun.Tool("xdotool", "mousemove 326 " + Buttons + " click 1");
+                Thread.Sleep(500);
+                Assert.Equal("700", SavedOption("VisibleTime"));
+            }
+        }
+
         [Fact]
         public void ShowKeepsThePopupShownUntilChosenAgain()
         {
