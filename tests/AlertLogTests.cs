@@ -18,7 +18,7 @@ namespace VirtualV1.Tests
                 run.Send(ProgramRun.XWord);
                 Assert.True(ProgramRun.WaitFor(() => run.Read("alerts.txt").Contains(ProgramRun.XWord)));
                 string log = run.Read("alerts.txt");
-                Assert.Equal(1, Regex.Matches(log, ProgramRun.KaWord).Count);
+                Assert.Single(Regex.Matches(log, ProgramRun.KaWord));
                 Assert.Matches(@"\d\d/\d\d/\d\d \d\d:\d\d:\d\d\.\d\d:\n" + ProgramRun.XWord + "\n", log);
             }
         }
