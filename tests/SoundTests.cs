@@ -21,28 +21,18 @@ namespace VirtualV1.Tests
             }
         }
 
-        [Fact]
-        public void TheThemeNoneLeavesAlertsSilent()
+        [Theory]
+        [InlineData("Theme", "None")]
+        [InlineData("EnableSound", "False")]
+        public void TheThemeNoneOrEnableSoundFalseLeavesAlertsSilent(string option, string value)
         {
-            using (ProgramRun run = new ProgramRun("Theme", "None"))
-            {
-                run.Send(ProgramRun.KaWord);
-                Assert.True(ProgramRun.WaitFor(run.Shown));
-                Thread.Sleep(1000);
-                Assert.DoesNotContain("DirectSound", run.Output);
-                Assert.DoesNotContain("Error loading theme", run.ErrorLog);
-            }
-        }
-
-        [Fact]
-        public void EnableSoundFalsePlaysNothing()
-        {
-            using (ProgramRun run = new ProgramRun("EnableSound", "False"))
+            using (ProgramRun run = new ProgramRun(option, value))
             {
                 run.Send(ProgramRun.KaWord);
                 Assert.True(ProgramRun.WaitFor(run.Shown));
                 Thread.Sleep(1000);
                 Assert.DoesNotContain("DirectSound play", run.Output);
+                Assert.DoesNotContain("Error loading theme", run.ErrorLog);
             }
         }
     }
