@@ -62,7 +62,7 @@ namespace VirtualV1.Tests
         [Fact]
         public void PressingThePopupMutesTheDetectorAndHoldsIt()
         {
-            using (ProgramRun run = new ProgramRun("VisibleTime", "300", "AlertLogEnabled", "True", "AlertLog", "alerts.txt"))
+            using (ProgramRun run = new ProgramRun("VisibleTime", "1000", "AlertLogEnabled", "True", "AlertLog", "alerts.txt"))
             {
                 run.Send(ProgramRun.KaWord);
                 Assert.True(ProgramRun.WaitFor(run.Shown));
@@ -70,7 +70,7 @@ namespace VirtualV1.Tests
                 Assert.True(ProgramRun.WaitFor(() => run.Read("alerts.txt").Contains("11011110000001111001011100000000")));
                 run.Send(ProgramRun.QuietWord);
                 Assert.True(ProgramRun.WaitFor(() => run.Read("alerts.txt").Contains("11000000000000000000000000000000")));
-                Thread.Sleep(1500);
+                Thread.Sleep(2000);
                 Assert.True(run.Shown());
 
                 run.Mouse("mouseup");

@@ -89,10 +89,15 @@ namespace VirtualV1.Tests
         [Fact]
         public void ShowKeepsThePopupShownUntilChosenAgain()
         {
-            using (ProgramRun run = new ProgramRun("VisibleTime", "300"))
+            using (ProgramRun run = new ProgramRun("VisibleTime", "1000"))
             {
+                // An alert holds the popup while the menu is used; once it ends, only Show holds it.
+                run.Send(ProgramRun.KaWord);
+                Thread.Sleep(1000);
+                Assert.True(ProgramRun.WaitFor(run.Shown));
                 run.Choose(ProgramRun.Show);
-                Thread.Sleep(2000);
+                run.Send(ProgramRun.QuietWord);
+                Thread.Sleep(3000);
                 Assert.True(run.Shown());
                 run.Choose(ProgramRun.Show);
                 Assert.True(ProgramRun.WaitFor(run.Hidden));
