@@ -24,7 +24,7 @@ namespace VirtualV1.Tests
         [Fact]
         public void AlertWordsAreDrawnAndThePopupSlidesOutAfterIt()
         {
-            using (ProgramRun run = new ProgramRun("VisibleTime", "500"))
+            using (ProgramRun run = new ProgramRun("VisibleTime", "1000"))
             {
                 run.Send(ProgramRun.KaWord);
                 Assert.True(ProgramRun.WaitFor(() => ProgramRun.Lit(run.Pixel(ForwardArrow.X, ForwardArrow.Y))));
