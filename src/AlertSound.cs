@@ -91,9 +91,10 @@ namespace VirtualV1
         {
             get
             {
-                // Compares the current time against the previous change; both sides must use the
-                // same clock and units as the values callers pass to SetActive.
-                return ((int)(DateTime.Now.Ticks / 1000000L % int.MaxValue) - timeStates[1]) < FlashTime;
+                // Compares the current time against the switch-off, which slot 0 holds negated;
+                // both sides must use the same clock and units as the values callers pass to
+                // SetActive.
+                return (timeStates[0] < 0) && ((int)(DateTime.Now.Ticks / 1000000L % int.MaxValue) + timeStates[0]) < FlashTime;
             }
         }
 
@@ -126,12 +127,12 @@ namespace VirtualV1
                 if (attr != null) final = float.Parse(attr.Value);
                 attr = volume.Attributes.GetNamedItem("Strongest");
                 if (attr != null) strongest = float.Parse(attr.Value);
-                // Stored as a reciprocal so NetVolume can multiply by it; a value of 2 halves
-                // other alerts. A zero value here would make this divide by zero.
-                strongest = 1.0f / strongest;
                 attr = volume.Attributes.GetNamedItem("Mute");
                 if (attr != null) mute = float.Parse(attr.Value);
             }
+            // Stored as a reciprocal so NetVolume can multiply by it; a value of 2 halves
+            // other alerts. A zero value here would make this divide by zero.
+            strongest = 1.0f / strongest;
             // Range is final minus initial, so strength 0 gives Initial and strength 1 gives
             // Final; the defaults give 0.1 to 1.0.
             this.volume = new VolumeSettings(initial, final - initial, mute, strongest);

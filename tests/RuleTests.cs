@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Xml;
 using Xunit;
@@ -60,7 +61,7 @@ namespace VirtualV1.Tests
         }
 
         [Fact]
-        public void AlertVolumeRisesWithStrengthAndFallsWhenMuted()
+        public void AlertVolumeRisesWithStrengthAndFallsWhenMutedOrAnotherFlashes()
         {
             XmlDocument theme = new XmlDocument();
             theme.LoadXml("<Alert Name='Ka'><Volume Initial='0.2' Final='1.0' Mute='0.5'/></Alert>");
@@ -79,6 +80,28 @@ namespace VirtualV1.Tests
             Assert.Equal(0.4f, weak, 4);
             Assert.Equal(0.8f, strong, 4);
             Assert.Equal(0.4f, muted, 4);
+
+            // A flashing alert whose theme gives no Volume halves the others, as Strongest 2 does.
+            theme.LoadXml("<Alert Name='Laser'/>");
+            AlertSound laser = new AlertSound();
+            laser.Load(theme.DocumentElement, Path.Combine(ProgramRun.ExeFolder, "Themes/default/laser.wav"));
+            AlertSound.FlashingAlert = laser;
+            float underFlash = alert.NetVolume();
+            AlertSound.FlashingAlert = null;
+            Assert.Equal(0.4f, underFlash, 4);
+        }
+
+        [Fact]
+        public void AnAlertStaysActiveForTheFlashTimeAfterItSwitchesOff()
+        {
+            int now = (int)(DateTime.Now.Ticks / 1000000 % int.MaxValue);
+            AlertSound alert = new AlertSound();
+            alert.SetActive(now - 30, true);
+            alert.SetActive(now - 1, false);
+            Assert.True(alert.Active);
+            alert.SetActive(now - 1, true);
+            alert.SetActive(now - AlertSound.FlashTime - 1, false);
+            Assert.False(alert.Active);
         }
 
         [Fact]
