@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
+using System.Windows.Forms;
+using System.Windows.Forms.Design;
 using System.Xml;
+using Utilities;
 using Xunit;
 
 namespace VirtualV1.Tests
@@ -102,6 +107,61 @@ namespace VirtualV1.Tests
             alert.SetActive(now - 1, true);
             alert.SetActive(now - AlertSound.FlashTime - 1, false);
             Assert.False(alert.Active);
+        }
+
+        [Flags]
+        public enum Bands : byte { None = 0, X = 1, K = 2, Ka = 4 }
+
+        public class Edited
+        {
+            public Bands Bands { get; set; }
+        }
+
+        /// <summary>
+        /// The property grid's side of an edit: it notes which names the editor's list shows checked, then checks one more.
+        /// </summary>
+        sealed class EditorHost : ITypeDescriptorContext, IWindowsFormsEditorService
+        {
+            public readonly List<string> Checked = new List<string>();
+            readonly string check;
+
+            public EditorHost(object instance, string property, string check)
+            {
+                Instance = instance;
+                PropertyDescriptor = TypeDescriptor.GetProperties(instance)[property];
+                this.check = check;
+            }
+
+            public object Instance { get; private set; }
+            public PropertyDescriptor PropertyDescriptor { get; private set; }
+            public IContainer Container { get { return null; } }
+            public object GetService(Type serviceType) { return this; }
+            public void OnComponentChanged() { }
+            public bool OnComponentChanging() { return true; }
+            public void CloseDropDown() { }
+            public DialogResult ShowDialog(Form dialog) { return DialogResult.OK; }
+
+            public void DropDownControl(Control control)
+            {
+                CheckedListBox list = (CheckedListBox)control;
+                foreach (object item in list.CheckedItems)
+                    Checked.Add(item.ToString());
+                list.SetItemChecked(list.Items.IndexOf(check), true);
+            }
+        }
+
+        [Fact]
+        public void TheFlagsEditorEditsAnEnumOfAnySizeAsItselfAndAnUnsetListAsNoNames()
+        {
+            EditorHost host = new EditorHost(new Edited(), "Bands", "Ka");
+            object edited = new FlaggedEnumEditor().EditValue(host, host, Bands.X | Bands.K);
+            Assert.Equal(new[] { "X", "K" }, host.Checked);
+            Assert.Equal(Bands.X | Bands.K | Bands.Ka, edited);
+
+            host = new EditorHost(new Options(), "ShowOnAlert", "Laser");
+            edited = new FlaggedEnumEditor().EditValue(host, host, null);
+            Assert.Empty(host.Checked);
+            Assert.Equal("Laser", edited);
         }
 
         [Fact]

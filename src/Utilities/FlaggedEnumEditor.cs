@@ -39,9 +39,9 @@ namespace Utilities
                 if (contextType.IsEnum)
                 {
                     enumType = contextType;
-                    // An enum property arrives boxed as its own enum type, and unboxing it to int
-                    // only succeeds when the enum's underlying type is int.
-                    mask = (int)value;
+                    // An enum property arrives boxed as its own enum type, whose underlying type
+                    // need not be int.
+                    mask = Convert.ToInt32(value);
                     valid = true;
                 }
                 else if (contextType == typeof(string))
@@ -52,15 +52,15 @@ namespace Utilities
                     {
                         enumType = wrap.EnumType;
                         //check for none or all
-                        string stringValue = value.ToString();
+                        string stringValue = Convert.ToString(value);
                         // The exact words "None" and "All" are compared case-sensitively; any
-                        // other casing falls through to the list parse.
-                        if (value.Equals("None"))
+                        // other casing falls through to the list parse, where null is an empty list.
+                        if (stringValue.Equals("None"))
                         {
                             mask = 0;
                             valid = true;
                         }
-                        else if (value.Equals("All"))
+                        else if (stringValue.Equals("All"))
                         {
                             mask = -1;
                             valid = true;
@@ -70,14 +70,19 @@ namespace Utilities
                             //try to parse the list
                             mask = 0;
                             // Parses text such as "Ka, Laser" into one OR-ed mask; empty pieces
-                            // from stray commas are skipped, and an unknown name throws out of
-                            // EditValue.
+                            // from stray commas and unknown names are skipped.
                             foreach (string str in stringValue.Trim().Split(','))
                             {
                                 string trimmed = str.Trim();
                                 if (trimmed.Length > 0)
                                 {
-                                    mask |= (int)Enum.Parse(enumType, trimmed, true);
+                                    try
+                                    {
+                                        mask |= Convert.ToInt32(Enum.Parse(enumType, trimmed, true));
+                                    }
+                                    catch (ArgumentException)
+                                    {
+                                    }
                                 }
                             }
                             valid = true;
@@ -99,7 +104,7 @@ namespace Utilities
             {
                 // A name counts as set when any of its bits overlaps the mask, so a name whose
                 // value is zero is never checked.
-                bool holdState = ((mask & (int)Enum.Parse(enumType, val)) != 0);
+                bool holdState = ((mask & Convert.ToInt32(Enum.Parse(enumType, val))) != 0);
                 clb.Items.Add(val, holdState);
             }
 
@@ -112,18 +117,21 @@ namespace Utilities
 
             //use new values
             int v = 0;
-            // The result is always the comma-joined string, even for a plain enum property; v
-            // holds the mask and is never returned.
+            // An enum property gets the mask v as its own enum type, a wrapped string the
+            // comma-joined names.
             string newMaskValue = "";
             foreach (string val in clb.CheckedItems)
             {
-                v |= (int)Enum.Parse(enumType, val);
+                v |= Convert.ToInt32(Enum.Parse(enumType, val));
                 newMaskValue += val + ", ";
             }
+            clb.Dispose();
 
             //trim extra spaces off of the string
             newMaskValue = newMaskValue.TrimEnd(" ,".ToCharArray());
 
+            if (contextType.IsEnum)
+                return Enum.ToObject(enumType, v);
             return newMaskValue;
 		}
 
