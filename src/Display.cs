@@ -363,6 +363,7 @@ namespace VirtualV1
 
 					TransparencyKey = System.Drawing.Color.FromArgb(transparentColor);
 
+					heightMultiplier = 1.0f;
 					child = node.SelectSingleNode("Aspect");
 
 					if(null != child)
@@ -974,7 +975,7 @@ namespace VirtualV1
 			if(!SkinViewMode)
 			{
                 Layer digit = DisplayCharacter;
-                if (alwaysShowMode && lastLitLayer != Layer.None && digit != lastLitLayer)
+                if (alwaysShowMode && lastLitLayer != Layer.None && digit != lastLitLayer && layers[lastLitLayer] != null)
                 {
                     layers[lastLitLayer].DrawImage(graphics);
                 }
@@ -1056,7 +1057,7 @@ namespace VirtualV1
                     // A non-meter pattern draws each lit LED by its iStrength layer.
                     for (int i = 0; i < 8; i++)
                     {
-                        if (isSignalLedLit(i))
+                        if (isSignalLedLit(i) && layers[Layer.iStrength1 + i] != null)
                             layers[Layer.iStrength1 + i].DrawImage(graphics);
                     }
                 }
@@ -1306,6 +1307,7 @@ namespace VirtualV1
                         if (optionsForm == null)
                         {
                             optionsForm = new OptionsForm();
+                            optionsForm.Closed += new EventHandler(OptionsFormClosed);
                         }
                         else
                         {
@@ -1317,7 +1319,6 @@ namespace VirtualV1
 
                         Popup(true);
                         optionsForm.Show();
-                        optionsForm.Closed += new EventHandler(OptionsFormClosed);
 						break;
 					}
 					case "Show" :
@@ -2060,7 +2061,7 @@ namespace VirtualV1
         int muted = 0;
 
         Thread collectorThread;
-        Queue collectorQueue = new Queue();
+        Queue collectorQueue = Queue.Synchronized(new Queue());
 
         private DateTime interval = DateTime.Now;
 

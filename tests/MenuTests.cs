@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
@@ -39,9 +40,15 @@ namespace VirtualV1.Tests
 
         static bool IsNavy(Color colour) { return colour.ToArgb() == Color.Navy.ToArgb(); }
 
+        static void EditNavySkin(string pattern, string replacement)
+        {
+            string skin = Path.Combine(SkinsFolder, Navy, "skin.xml");
+            File.WriteAllText(skin, Regex.Replace(File.ReadAllText(skin), pattern, replacement));
+        }
+
         static string SavedOption(string name)
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\VirtualV1\VirtualV1"))
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\VirtualV1\VirtualV1"))
                 return key.GetValue(name) as string;
         }
 
@@ -123,6 +130,39 @@ namespace VirtualV1.Tests
                 Thread.Sleep(1000);
                 Assert.Equal(first == Navy ? "V1" : Navy, SavedOption("Skin"));
                 Assert.Equal(first != Navy, IsNavy(run.Pixel(35, 65)));
+            }
+        }
+
+        [Fact]
+        public void ReloadDrawsTheSkinAtItsOwnHeightAgainOnceItsAspectMatchesTheOption()
+        {
+            using (ProgramRun run = new ProgramRun("Skin", Navy, "Aspect", "2", "VisibleTime", "60000"))
+            {
+                run.Send(ProgramRun.QuietWord);
+                Assert.True(ProgramRun.WaitFor(() => ProgramRun.Lit(run.Pixel(23, 129))));   // the ON light
+                EditNavySkin("</TransparentColor>\n  </Background>", "</TransparentColor><Aspect>1</Aspect></Background>");
+                run.Choose(ProgramRun.Skin, ProgramRun.ReloadSkin);
+                Assert.True(ProgramRun.WaitFor(() => !ProgramRun.Lit(run.Pixel(23, 129))));  // twice as high
+                EditNavySkin("<Aspect>1</Aspect>", "<Aspect>2</Aspect>");
+                run.Choose(ProgramRun.Skin, ProgramRun.ReloadSkin);
+                Assert.True(ProgramRun.WaitFor(() => ProgramRun.Lit(run.Pixel(23, 129))));
+            }
+        }
+
+        [Fact]
+        public void ASkinWithoutTheStrengthLedsOrTheALayerStillDrawsEveryWord()
+        {
+            EditNavySkin(".*Name=\"(iStrength\\d|All)\".*\n", "");
+            EditNavySkin("</TransparentColor>\n  </Background>", "</TransparentColor><AlwaysShowMode>true</AlwaysShowMode></Background>");
+            using (ProgramRun run = new ProgramRun("Skin", Navy, "VisibleTime", "60000"))
+            {
+                run.Send("10000000000001010000000000000000");   // strength LEDs 1 and 3, not a meter
+                Thread.Sleep(500);
+                run.Send("10101110000000001100000000000000");   // the character A
+                Thread.Sleep(500);
+                run.Send(ProgramRun.KaWord);
+                Assert.True(ProgramRun.WaitFor(() => ProgramRun.Lit(run.Pixel(165, 56))));
+                Assert.True(!run.ErrorLog.Contains("Exception"), run.ErrorLog);
             }
         }
 
