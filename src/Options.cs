@@ -314,9 +314,9 @@ namespace VirtualV1
         {
             try
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\" + Application.CompanyName + "\\" + Application.ProductName);
+                RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\" + Application.CompanyName + "\\" + Application.ProductName);
                 if (key == null)
-                    key = Registry.LocalMachine.CreateSubKey("Software\\" + Application.CompanyName + "\\" + Application.ProductName);
+                    key = Registry.CurrentUser.CreateSubKey("Software\\" + Application.CompanyName + "\\" + Application.ProductName);
                 try
                 {
                     // Every public writable property makes a round trip through the registry as
@@ -325,47 +325,55 @@ namespace VirtualV1
 
                     foreach (PropertyInfo propInfo in props)
                     {
-                        if (propInfo.CanWrite)
+                        try
                         {
-                            //get our current value and type
-                            Object currVal = propInfo.GetValue(this, null);
-
-                            //lookup the value in the registry, each time through a handle of its own:
-                            //setting Theme plays the start-up sound, which reads Options.Instance and so
-                            //runs a nested Load whose Close ends this key's handle under Mono
-                            String regVal = Registry.GetValue(key.Name, propInfo.Name, currVal.ToString()) as String;
-
-                            //check if it the same type as our current value
-                            if (currVal.GetType() == regVal.GetType())
+                            if (propInfo.CanWrite)
                             {
-                                // String properties are assigned directly, so Port and GPSComPort
-                                // re-run their parsing and call into the native libraries during
-                                // Load.
-                                propInfo.SetValue(this, regVal, null);
+                                //get our current value and type
+                                Object currVal = propInfo.GetValue(this, null);
+
+                                //lookup the value in the registry, each time through a handle of its own:
+                                //setting Theme plays the start-up sound, which reads Options.Instance and so
+                                //runs a nested Load whose Close ends this key's handle under Mono
+                                String regVal = Registry.GetValue(key.Name, propInfo.Name, currVal.ToString()) as String;
+
+                                //check if it the same type as our current value
+                                if (currVal.GetType() == regVal.GetType())
+                                {
+                                    // String properties are assigned directly, so Port and GPSComPort
+                                    // re-run their parsing and call into the native libraries during
+                                    // Load.
+                                    propInfo.SetValue(this, regVal, null);
+                                }
+                                else
+                                {
+                                    if (currVal is Enum)
+                                    {
+                                        Object enumVal = Enum.Parse(currVal.GetType(), regVal, true);
+                                        propInfo.SetValue(this, enumVal, null);
+                                    }
+                                    else if (currVal is float)
+                                    {
+                                        float floatVal = float.Parse(regVal);
+                                        propInfo.SetValue(this, floatVal, null);
+                                    }
+                                    else if (currVal is bool)
+                                    {
+                                        bool boolVal = bool.Parse(regVal);
+                                        propInfo.SetValue(this, boolVal, null);
+                                    }
+                                    else //must be an int
+                                    {
+                                        int intVal = int.Parse(regVal);
+                                        propInfo.SetValue(this, intVal, null);
+                                    }
+                                }
                             }
-                            else
-                            {
-                                if (currVal is Enum)
-                                {
-                                    Object enumVal = Enum.Parse(currVal.GetType(), regVal, true);
-                                    propInfo.SetValue(this, enumVal, null);
-                                }
-                                else if (currVal is float)
-                                {
-                                    float floatVal = float.Parse(regVal);
-                                    propInfo.SetValue(this, floatVal, null);
-                                }
-                                else if (currVal is bool)
-                                {
-                                    bool boolVal = bool.Parse(regVal);
-                                    propInfo.SetValue(this, boolVal, null);
-                                }
-                                else //must be an int
-                                {
-                                    int intVal = int.Parse(regVal);
-                                    propInfo.SetValue(this, intVal, null);
-                                }
-                            }
+                        }
+                        catch (Exception e)
+                        {
+                            // A value that does not read back is logged and the other options still load.
+                            ErrorLog.WriteLine(e, "Exception while loading option " + propInfo.Name);
                         }
                     }
                 }
@@ -392,7 +400,7 @@ namespace VirtualV1
             {
                 // Opened for write but never created here; if the key is missing, key is null and
                 // Save only logs the error.
-                RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\" + Application.CompanyName + "\\" + Application.ProductName, true);
+                RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\" + Application.CompanyName + "\\" + Application.ProductName, true);
                 try
                 {                    
                     PropertyInfo[] props = this.GetType().GetProperties();

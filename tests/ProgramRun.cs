@@ -36,8 +36,8 @@ namespace VirtualV1.Tests
         {
             Directory.CreateDirectory(Folder);
             File.WriteAllText(Feed, "");
-            Registry.LocalMachine.DeleteSubKeyTree(@"Software\VirtualV1\VirtualV1", false);
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\VirtualV1\VirtualV1"))
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\VirtualV1\VirtualV1", false);
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\VirtualV1\VirtualV1"))
             {
                 key.SetValue("AlertLogEnabled", "False");
                 for (int i = 0; i < options.Length; i += 2)
