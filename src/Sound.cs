@@ -26,11 +26,13 @@ namespace VirtualV1
 
             set
             {
-                // An empty name drops the buffer. A load that fails keeps the previous file and
-                // buffer, because they are replaced only after the new buffer has been built.
+                // An empty name releases the buffer. A load that fails keeps the previous file and
+                // buffer, because they are released and replaced only after the new buffer has
+                // been built.
                 if ((value == null) || (value == ""))
                 {
                     fileName = "";
+                    if (buffer != null) buffer.Dispose();
                     buffer = null;
                 }
                 else if (value != fileName)
@@ -58,6 +60,7 @@ namespace VirtualV1
 
                     if (newBuffer != null)
                     {
+                        if (buffer != null) buffer.Dispose();
                         buffer = newBuffer;
                         fileName = value;
                         // This is the file's native rate; pitch in Play is a multiplier of it.

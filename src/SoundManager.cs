@@ -69,8 +69,12 @@ namespace VirtualV1
 
         private bool LoadTheme(string theme)
         {
+            AlertSound[] previousAlertSounds = AlertSounds;
+            Sound[] previousEventSounds = EventSounds;
             try
             {
+                // The theme is loaded into empty slots, so no sound of the previous theme stays.
+                UnloadTheme();
                 // Each theme lives in its own folder under Themes beside the executable and is
                 // described by a theme.xml file inside it.
                 themeDirectory = Application.StartupPath + "/Themes/" + theme + "/";
@@ -88,9 +92,17 @@ namespace VirtualV1
             catch (Exception ex)
             {
                 ErrorLog.WriteLine(ex, "Error loading theme " + theme);
+                // A theme that fails to load leaves the previous theme's sounds in place.
+                AlertSounds = previousAlertSounds;
+                EventSounds = previousEventSounds;
                 return false;
             }
 
+            // The previous theme's buffers are released.
+            foreach (AlertSound alert in previousAlertSounds)
+                alert.Sound.FileName = "";
+            foreach (Sound sound in previousEventSounds)
+                sound.FileName = "";
             return true;
         }
 

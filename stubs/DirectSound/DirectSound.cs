@@ -134,6 +134,11 @@ namespace Microsoft.DirectX.DirectSound
             Report("stop");
         }
 
+        public void Dispose()
+        {
+            playing = false;
+        }
+
         private void Report(string what)
         {
             Console.WriteLine("DirectSound {0} {1} frequency {2} volume {3} loop {4}", what, fileName, Frequency, Volume, looping);
