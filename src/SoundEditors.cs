@@ -7,6 +7,8 @@ namespace VirtualV1
 {
     class WavFileNameEditor : System.Windows.Forms.Design.FileNameEditor
     {
+        private Sound previewSound = new Sound();
+
         protected override void InitializeDialog(OpenFileDialog openFileDialog)
         {
             openFileDialog.Filter = "wav files (*.wav)|*.wav";
@@ -30,9 +32,10 @@ namespace VirtualV1
             OpenFileDialog fileDialog = sender as OpenFileDialog;
             if (fileDialog != null)
             {
-                Sound newSound = new Sound();                
-                newSound.FileName = fileDialog.FileName;
-                newSound.Play();
+                // One sound plays every preview, at full volume, so each new file releases the
+                // last one's buffer.
+                previewSound.FileName = fileDialog.FileName;
+                previewSound.Play(1.0f, 1.0f, false);
             }
         }
     }
