@@ -101,6 +101,7 @@ namespace VirtualV1
                 {
                     this.WriteLine("Closing Log");
                     logStream.Close();
+                    logStream = null;
                 }
             }
             catch (Exception)

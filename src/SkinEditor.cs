@@ -20,10 +20,12 @@ namespace VirtualV1
             string imageName = Application.StartupPath + "/skins/" + e.Value.ToString() + ".gif";
             if (File.Exists(imageName))
             {
-                Bitmap skinImage = new Bitmap(imageName);
-                Rectangle rectangle = e.Bounds;
-                skinImage.MakeTransparent();
-                e.Graphics.DrawImage(skinImage, rectangle);
+                using (Bitmap skinImage = new Bitmap(imageName))
+                {
+                    Rectangle rectangle = e.Bounds;
+                    skinImage.MakeTransparent();
+                    e.Graphics.DrawImage(skinImage, rectangle);
+                }
             }
         }
     }
