@@ -8,7 +8,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Collections;
 using System.Xml;
-using AnchorStyle = System.Windows.Forms.AnchorStyles;
 
 namespace VirtualV1
 {
@@ -1361,12 +1360,12 @@ namespace VirtualV1
 			workAreaRectangle = Screen.GetWorkingArea(workAreaRectangle);
 				
 			//y
-			if((Options.Instance.Anchor & AnchorStyle.Bottom) != 0)
+			if((Options.Instance.Anchor & AnchorStyles.Bottom) != 0)
 			{	
-				if((Options.Instance.Anchor & AnchorStyle.Top) != 0)
+				if((Options.Instance.Anchor & AnchorStyles.Top) != 0)
 				{
-					if(((Options.Instance.Anchor & (AnchorStyle.Left | AnchorStyle.Right)) == AnchorStyle.Left)
-                        || ((Options.Instance.Anchor & (AnchorStyle.Left | AnchorStyle.Right)) == AnchorStyle.Right))
+					if(((Options.Instance.Anchor & (AnchorStyles.Left | AnchorStyles.Right)) == AnchorStyles.Left)
+                        || ((Options.Instance.Anchor & (AnchorStyles.Left | AnchorStyles.Right)) == AnchorStyles.Right))
 					{
 						start.Y = (workAreaRectangle.Bottom - workAreaRectangle.Top - Background.Height) / 2;
 						finish.Y = start.Y;
@@ -1385,13 +1384,13 @@ namespace VirtualV1
 			}
 			else
 			{
-				if((Options.Instance.Anchor & AnchorStyle.Top) != 0)
+				if((Options.Instance.Anchor & AnchorStyles.Top) != 0)
 				{
 					start.Y = workAreaRectangle.Top - Background.Height;
 					finish.Y = workAreaRectangle.Top;
 				}
-				else if(((Options.Instance.Anchor & (AnchorStyle.Left | AnchorStyle.Right)) == AnchorStyle.Left)
-                    || ((Options.Instance.Anchor & (AnchorStyle.Left | AnchorStyle.Right)) == AnchorStyle.Right))
+				else if(((Options.Instance.Anchor & (AnchorStyles.Left | AnchorStyles.Right)) == AnchorStyles.Left)
+                    || ((Options.Instance.Anchor & (AnchorStyles.Left | AnchorStyles.Right)) == AnchorStyles.Right))
 				{
 					start.Y = (workAreaRectangle.Bottom - workAreaRectangle.Top - Background.Height) / 2;
 					finish.Y = start.Y;
@@ -1404,17 +1403,17 @@ namespace VirtualV1
 			}
 
 			//x
-			if((Options.Instance.Anchor & AnchorStyle.Right) != 0)
+			if((Options.Instance.Anchor & AnchorStyles.Right) != 0)
 			{
-				if((Options.Instance.Anchor & AnchorStyle.Left) != 0)
+				if((Options.Instance.Anchor & AnchorStyles.Left) != 0)
 				{
 					start.X = (workAreaRectangle.Right - workAreaRectangle.Left - Background.Width) / 2;
 					finish.X = start.X;
 				}
 				else
 				{
-					if(((Options.Instance.Anchor & (AnchorStyle.Top | AnchorStyle.Bottom)) == AnchorStyle.Top)
-                        || ((Options.Instance.Anchor & (AnchorStyle.Top | AnchorStyle.Bottom)) == AnchorStyle.Bottom))
+					if(((Options.Instance.Anchor & (AnchorStyles.Top | AnchorStyles.Bottom)) == AnchorStyles.Top)
+                        || ((Options.Instance.Anchor & (AnchorStyles.Top | AnchorStyles.Bottom)) == AnchorStyles.Bottom))
 						start.X = workAreaRectangle.Right - Background.Width;
 					else
 						start.X = workAreaRectangle.Right;
@@ -1422,10 +1421,10 @@ namespace VirtualV1
 					finish.X = workAreaRectangle.Right - Background.Width;
 				}
 			}
-			else if((Options.Instance.Anchor & AnchorStyle.Left) != 0)
+			else if((Options.Instance.Anchor & AnchorStyles.Left) != 0)
 			{
-				if(((Options.Instance.Anchor & (AnchorStyle.Top | AnchorStyle.Bottom)) == AnchorStyle.Top)
-                    || ((Options.Instance.Anchor & (AnchorStyle.Top | AnchorStyle.Bottom)) == AnchorStyle.Bottom))
+				if(((Options.Instance.Anchor & (AnchorStyles.Top | AnchorStyles.Bottom)) == AnchorStyles.Top)
+                    || ((Options.Instance.Anchor & (AnchorStyles.Top | AnchorStyles.Bottom)) == AnchorStyles.Bottom))
 					start.X = workAreaRectangle.Left;
 				else
 					start.X = workAreaRectangle.Left - Background.Width;
