@@ -253,7 +253,7 @@ namespace VirtualV1
         private MenuItem showMenuItem;
         private bool inProgrammingMode = false;
 
-        private MenuItem menuItem1;
+        private MenuItem skinBuilderMenuItem;
         Mutex timerMutex = new Mutex();
 
 
@@ -1098,7 +1098,7 @@ namespace VirtualV1
             this.skinViewPauseMenuItem = new System.Windows.Forms.MenuItem();
             this.skinViewNextMenuItem = new System.Windows.Forms.MenuItem();
             this.skinViewPreviousMenuItem = new System.Windows.Forms.MenuItem();
-            this.menuItem1 = new System.Windows.Forms.MenuItem();
+            this.skinBuilderMenuItem = new System.Windows.Forms.MenuItem();
             this.optionsFormMenuItem = new System.Windows.Forms.MenuItem();
             this.separatorItem1 = new System.Windows.Forms.MenuItem();
             this.playbackLogItem = new System.Windows.Forms.MenuItem();
@@ -1131,7 +1131,7 @@ namespace VirtualV1
             this.skinMenuItem.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
             this.reloadSkinMenuItem,
             this.skinViewModeMenuItem,
-            this.menuItem1});
+            this.skinBuilderMenuItem});
             this.skinMenuItem.Text = "Skin";
             // 
             // reloadSkinMenuItem
@@ -1182,12 +1182,12 @@ namespace VirtualV1
             this.skinViewPreviousMenuItem.Text = "Previous";
             this.skinViewPreviousMenuItem.Click += new System.EventHandler(this.skinViewPreviousMenuItem_Click);
             // 
-            // menuItem1
+            // skinBuilderMenuItem
             // 
-            this.menuItem1.Enabled = false;
-            this.menuItem1.Index = 2;
-            this.menuItem1.Text = "Skin Builder";
-            this.menuItem1.Click += new System.EventHandler(this.menuItem1_Click);
+            this.skinBuilderMenuItem.Enabled = false;
+            this.skinBuilderMenuItem.Index = 2;
+            this.skinBuilderMenuItem.Text = "Skin Builder";
+            this.skinBuilderMenuItem.Click += new System.EventHandler(this.skinBuilderMenuItem_Click);
             // 
             // optionsFormMenuItem
             // 
@@ -2011,7 +2011,7 @@ namespace VirtualV1
             contextMenu.Show(this, mouseDownPos);
 		}
 
-		private void menuItem1_Click(object sender, System.EventArgs e)
+		private void skinBuilderMenuItem_Click(object sender, System.EventArgs e)
 		{
 			SkinBuilder builder = new SkinBuilder();
 

@@ -82,7 +82,7 @@ namespace VirtualV1
 
         public Bitmap Bitmap { get { return bitmap; } }
 
-        public Rectangle SourceRectange
+        public Rectangle SourceRectangle
         {
             get { return sourceRectangle; }
             set { sourceRectangle = value; }

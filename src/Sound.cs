@@ -11,7 +11,7 @@ namespace VirtualV1
         private float volume = 0;
         private Microsoft.DirectX.DirectSound.Buffer buffer = null;
         private string fileName = "";
-        private int baseBrequency = 0;
+        private int baseFrequency = 0;
 
         public Sound()
         {
@@ -64,7 +64,7 @@ namespace VirtualV1
                         buffer = newBuffer;
                         fileName = value;
                         // This is the file's native rate; pitch in Play is a multiplier of it.
-                        baseBrequency = buffer.Frequency;
+                        baseFrequency = buffer.Frequency;
                         // A freshly loaded buffer starts silent until Play sets its volume.
                         Volume = 0.0f;
                     }
@@ -81,7 +81,7 @@ namespace VirtualV1
         {
             if ((buffer != null) && (Options.Instance.EnableSound))
             {
-                buffer.Frequency = (int)(baseBrequency * pitch);
+                buffer.Frequency = (int)(baseFrequency * pitch);
                 BufferPlayFlags flags = 0;
                 if (loop) flags = BufferPlayFlags.Looping;
 
