@@ -15,7 +15,7 @@ namespace VirtualV1
     }
 
     /// <summary>
-    /// The bands that Options.ShowOnAlert can name.
+    /// The bands that Options.ShowOnAlert can name and Display.VisibleAlert finds lit.
     /// </summary>
     [Flags]
     public enum AlertFlag
@@ -25,17 +25,5 @@ namespace VirtualV1
         K = 2,
         Ka = 4,
         Laser = 8
-    }
-
-    /// <summary>
-    /// The lit bands of a status word, with the same bit for each band as AlertFlag.
-    /// </summary>
-    [Flags]
-    public enum XBagMask
-    {
-        X = AlertFlag.X,
-        K = AlertFlag.K,
-        Ka = AlertFlag.Ka,
-        Laser = AlertFlag.Laser
     }
 }

@@ -1469,13 +1469,13 @@ namespace VirtualV1
                 int visibleAlertMask = 0;
 
                 if (XLit)
-                    visibleAlertMask |= (int)XBagMask.X;
+                    visibleAlertMask |= (int)AlertFlag.X;
                 if (KLit)
-                    visibleAlertMask |= (int)XBagMask.K;
+                    visibleAlertMask |= (int)AlertFlag.K;
                 if (KaLit)
-                    visibleAlertMask |= (int)XBagMask.Ka;
+                    visibleAlertMask |= (int)AlertFlag.Ka;
                 if (LaserLit)
-                    visibleAlertMask |= (int)XBagMask.Laser;
+                    visibleAlertMask |= (int)AlertFlag.Laser;
 
                 if(skinViewMode || inProgrammingMode)
                     visibleAlertMask = -1;

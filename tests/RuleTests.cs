@@ -30,7 +30,7 @@ namespace VirtualV1.Tests
             Options options = new Options();
             options.ShowOnAlert = "ka, Laser";
             Assert.Equal("Ka, Laser", options.ShowOnAlert);
-            Assert.Equal((int)(XBagMask.Ka | XBagMask.Laser), options.ShowOnAlertMask);
+            Assert.Equal((int)(AlertFlag.Ka | AlertFlag.Laser), options.ShowOnAlertMask);
 
             options.ShowOnAlert = "X, all";
             Assert.Equal("All", options.ShowOnAlert);
@@ -45,7 +45,7 @@ namespace VirtualV1.Tests
             options.ShowOnAlert = "X";
             options.ShowOnAlert = "K, Radio";
             Assert.Equal("X", options.ShowOnAlert);
-            Assert.Equal((int)XBagMask.X, options.ShowOnAlertMask);
+            Assert.Equal((int)AlertFlag.X, options.ShowOnAlertMask);
         }
 
         [Fact]
