@@ -496,7 +496,7 @@ namespace VirtualV1
 						if(mismatchCount > 1)
 							return false;
 					}
-					else if(layers[(Layer)(9 + j)] == null)
+					else if(layers[Layer.Strength1 + j] == null)
 						return false;
 
 					mask <<= 1;
@@ -682,7 +682,7 @@ namespace VirtualV1
                         return lit;
                     }
                 }
-                if (currentBlock == 0 || currentBlock == 0x00000002)
+                if (currentBlock == 0 || currentBlock == reservedMask)
                     lastLitLayer = Layer.None;
 
                 return Layer.DisplayNone;
