@@ -116,13 +116,11 @@ namespace VirtualV1
 			{
 				get
 				{
-					Layer layer = (Layer) key;
-					return (ImageInfo) base [(object)layer];
+					return (ImageInfo) base [(Layer) key];
 				}
 				set
 				{
-					Layer layer = (Layer) key;
-					base [(object)layer]  = value;
+					base [(Layer) key] = value;
 				}
 			}
 		}
@@ -671,9 +669,6 @@ namespace VirtualV1
                 for (uint chr = (uint)Layer.DisplayFirst; (chr <= (uint)Layer.DisplayLast); chr++)
                 {
                     uint chrMask = characterMaskArray[chr - (uint)Layer.DisplayFirst];
-                    string chrMaskStr = bitStringFromInt(chrMask);
-                    string blockStr = bitStringFromInt(currentBlock);
-                    string anded = bitStringFromInt(characterMask & currentBlock);
                     Layer lit = (Layer)chr;
                     if ((characterMask & currentBlock) == chrMask)
                     {
@@ -1649,7 +1644,7 @@ namespace VirtualV1
                     if (isSignalStrengthMeter)
                     {
                         int index = ((int)this.SignalStrength) - ((int)Layer.Strength0);
-                        manager.UpdateVolumes((float)index / (float)8, Muted);
+                        manager.UpdateVolumes((float)index / 8, Muted);
                     }
 
                     Thread.Sleep(5);

@@ -208,8 +208,7 @@ namespace VirtualV1
                 {
                     int newMask = 0;
                     String newValue = "";
-                    String stringValue = value.ToString();
-                    foreach (string str in stringValue.Trim().Split(','))
+                    foreach (string str in value.Trim().Split(','))
                     {
                         string trimmed = str.Trim();
                         if (trimmed.Length > 0)
@@ -235,7 +234,7 @@ namespace VirtualV1
                         newValue = "None";
                     showOnAlert = newValue;
                 }
-                catch (Exception e) {; ErrorLog.WriteLine(e); }
+                catch (Exception e) { ErrorLog.WriteLine(e); }
             }
             get { return showOnAlert; }
         }

@@ -30,10 +30,9 @@ namespace VirtualV1
         private void LoadEvent(XmlNode ev, string path)
         {
             string name = ev.Attributes.GetNamedItem("Name").Value;
-            Event evt = Event.Count;
             // Name matching ignores case. An unknown name throws, and LoadTheme catches that and
             // fails the whole theme.
-            evt = (Event)Enum.Parse(evt.GetType(), name, true);
+            Event evt = (Event)Enum.Parse(typeof(Event), name, true);
 
             // Event and alert paths are taken relative to the theme folder.
             EventSounds[(int)evt].FileName = themeDirectory + path;
@@ -51,11 +50,10 @@ namespace VirtualV1
             string path = sound.SelectSingleNode("Path").InnerText;
 
             XmlNodeList alerts = sound.SelectNodes("Alert");
-            Alert alert = Alert.Count;
             foreach (XmlNode alertNode in alerts)
             {
                 string name = alertNode.Attributes.GetNamedItem("Name").Value;
-                alert = (Alert)Enum.Parse(alert.GetType(), name, true);
+                Alert alert = (Alert)Enum.Parse(typeof(Alert), name, true);
 
                 AlertSounds[(int)alert].Load(alertNode, themeDirectory + path);
             }
