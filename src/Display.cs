@@ -27,7 +27,7 @@ namespace VirtualV1
 		{
 			None = -1,
 		    Background = 0,
-			Forward = 1, First = 1,
+			Forward = 1, First = Forward,
 			Sides,
 			Rear,
             Laser,
@@ -57,7 +57,7 @@ namespace VirtualV1
             /// DisplayFirst through DisplayLast is 23 layers, and characterMaskArray must hold
             /// exactly 23 masks in the same order.
             /// </summary>
-            Count1 = 27, DisplayFirst = 27, 
+            Count1 = 27, DisplayFirst = Count1, 
             Count2,
             Count3,
             Count4,
@@ -79,7 +79,7 @@ namespace VirtualV1
             F,
             G,
             H,
-            Mi, DisplayLast = 49, 
+            Mi, DisplayLast = Mi, 
             iChar1,
             iChar2,
             iChar3,
@@ -87,7 +87,7 @@ namespace VirtualV1
             iChar5,
             iChar6,
             iChar7,
-            DisplayAll, Last = 57, Count
+            DisplayAll, Last = DisplayAll, Count
 		}
 
 		enum State
