@@ -11,7 +11,7 @@ using Xunit;
 namespace VirtualV1.Tests
 {
     /// <summary>
-    /// The rules that the jobs rest on, in the program's own classes.
+    /// The rules that the display, the sounds, the options and the logs rest on, in the program's own classes.
     /// </summary>
     public class RuleTests
     {
